@@ -23,8 +23,9 @@ namespace ZenriMex
         private bool _verifyFlashSuccess;
 
         /// <summary>
-        /// The download starts from the constructor, so the window runs the whole flashing sequence
-        /// as soon as it is created. hidePath hides the address and path panels.
+        /// The download starts when the window loads, once it has the handle that the worker's Invoke
+        /// calls need, so the window runs the whole flashing sequence as soon as it opens. hidePath
+        /// hides the address and path panels.
         /// </summary>
         public Downloader(InTheHand.Net.Sockets.BluetoothDeviceInfo device, string hexPath, bool hidePath)
         {
@@ -40,18 +41,18 @@ namespace ZenriMex
                 panel4.Visible = false;
                 panel3.Height = 26;
             }
-            DownloadWorker.RunWorkerAsync();
         }
 
         private void Downloader_Load(object sender, EventArgs e)
         {
-
+            DownloadWorker.RunWorkerAsync();
         }
 
         /// <summary>
-        /// Bytes build up until an unescaped 0x04 terminator, meaning one not preceded by the 0x10
-        /// escape. Exactly one frame is handed to RecvPaket and removed from the buffer. Any bytes
-        /// after it stay in the buffer for later calls.
+        /// Bytes build up until an unescaped 0x04 terminator, meaning one not preceded by a 0x10
+        /// escape; a 0x10 that is itself escaped escapes nothing. Exactly one frame is handed to
+        /// RecvPaket and removed from the buffer. Any bytes after it stay in the buffer for later
+        /// calls.
         /// </summary>
         private void ReceiveHandler(byte[] res)
         {
@@ -71,7 +72,7 @@ namespace ZenriMex
                     _revData.RemoveRange(0, i+1);
                     return;
                 }
-                befData = data;
+                befData = (befData == 0x10 && data == 0x10) ? (byte)0 : data;
             }
         }
 
@@ -91,7 +92,10 @@ namespace ZenriMex
                 if (data == 0x10)
                 {
                     if(bTransformed)
+                    {
                         decodingArray.Add(data);
+                        bTransformed = false;
+                    }
                     else
                         bTransformed = true;
                 }
