@@ -256,11 +256,18 @@ namespace ZenriMex
             byte[] tx = _hm.SendBootVersion();
             _response = false;
             _bluetoothStream.Write(tx, 0, tx.Length);
-            // There is no timeout here, so a device that never replies leaves this worker waiting
-            // forever.
-            while (!_response)
+            // Each step waits at most 3 s for its reply; without one the download stops in red.
+            int timeout = 0;
+            while (!_response && timeout < 300)
             {
+                timeout++;
                 Thread.Sleep(10);
+            }
+            if (!_response)
+            {
+                this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String15); }));
+                this.Invoke(new MethodInvoker(() => { listBox1.BackColor = Color.OrangeRed; }));
+                return;
             }
             this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " +Resources.String10); }));
             this.Invoke(new MethodInvoker(() => { progressBar1.Value = 100; }));
@@ -269,11 +276,17 @@ namespace ZenriMex
             _response = false;
             _bluetoothStream.Write(tx, 0, tx.Length);
             //3초 타임아웃
-            int timeout = 0;
+            timeout = 0;
             while (!_response && timeout < 300)
             {
                 timeout++;
                 Thread.Sleep(10);
+            }
+            if (!_response)
+            {
+                this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String15); }));
+                this.Invoke(new MethodInvoker(() => { listBox1.BackColor = Color.OrangeRed; }));
+                return;
             }
 
             ReadHex();
@@ -287,9 +300,21 @@ namespace ZenriMex
             // Sends only the first packet. Each later packet is sent when the device acknowledges
             // the one before it.
             WriteFlash(_bluetoothStream);
-            while (!_response)
+            timeout = 0;
+            int writeLineNum = _writeLineNum;
+            while (!_response && timeout < 300)
             {
+                // Each acknowledged packet sends the next one, which gets 3 s of its own.
+                if (writeLineNum != _writeLineNum) timeout = 0;
+                writeLineNum = _writeLineNum;
+                timeout++;
                 Thread.Sleep(10);
+            }
+            if (!_response)
+            {
+                this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String15); }));
+                this.Invoke(new MethodInvoker(() => { listBox1.BackColor = Color.OrangeRed; }));
+                return;
             }
             this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String13); }));
             this.Invoke(new MethodInvoker(() => { progressBar1.Value = 900; }));
@@ -297,9 +322,17 @@ namespace ZenriMex
             tx = _hm.SendGetCrc(textBoxPath.Text);
             _response = false;
             _bluetoothStream.Write(tx, 0, tx.Length);
-            while (!_response)
+            timeout = 0;
+            while (!_response && timeout < 300)
             {
+                timeout++;
                 Thread.Sleep(10);
+            }
+            if (!_response)
+            {
+                this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String15); }));
+                this.Invoke(new MethodInvoker(() => { listBox1.BackColor = Color.OrangeRed; }));
+                return;
             }
 
             if (_verifyFlashSuccess)

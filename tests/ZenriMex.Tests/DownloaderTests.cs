@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using InTheHand.Net.Sockets;
 using ZenriMex.Properties;
@@ -60,6 +61,29 @@ namespace ZenriMex.Tests
         }
 
         /// <summary>
+        /// Boards that answer only their first requests, the boot version and the erase, then fall
+        /// silent: each download stops in red after the step that waited, and one whose erase got no
+        /// answer writes nothing.
+        /// </summary>
+        [Fact]
+        public void DownloadStopsInRedWhenTheDeviceFallsSilent()
+        {
+            var hex = Path.GetTempFileName();
+            File.WriteAllLines(hex, new[] { Record(0x00, 0, 1, 2, 3, 4), Record(0x01, 0) });
+            var steps = new[] { Resources.String9, Resources.String10, Resources.String12 };
+            var windows = OpenAndWait(hex, steps.Select((s, n) => "00158300004" + n + ",DalneLor550 BOOT," + AnswersFirst(n)).ToArray());
+
+            for (int n = 0; n < steps.Length; n++)
+            {
+                var items = Field<ListBox>(windows[n], "listBox1").Items.Cast<string>().ToList();
+                Assert.Equal(Color.OrangeRed, Field<ListBox>(windows[n], "listBox1").BackColor);
+                Assert.EndsWith(steps[n], items[items.Count - 2]);
+                Assert.EndsWith(Resources.String15, items.Last());
+                windows[n].Close();
+            }
+        }
+
+        /// <summary>
         /// Jump replies, handled without the window or the HEX file: [0x05, 0x10] ends with an
         /// escaped 0x10 before its CRC, and [0x05, 0x79] has the CRC 0x104B, so an escaped 0x10
         /// stands before the terminator.
@@ -93,6 +117,35 @@ namespace ZenriMex.Tests
                 w.Show();
             Ui.PumpUntil(() => windows.All(w => new[] { Color.PaleGreen, Color.OrangeRed }.Contains(Field<ListBox>(w, "listBox1").BackColor)), 60);
             return windows;
+        }
+
+        /// <summary>
+        /// Listens on a loopback port for one board that answers its first requests in the order the
+        /// download sends them, boot version 2.2 and then the erase, and reads on without answering.
+        /// </summary>
+        private static int AnswersFirst(int answers)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var replies = new[] { new byte[] { 0x01, 2, 2 }, new byte[] { 0x02 } };
+            Task.Run(() =>
+            {
+                var stream = listener.AcceptTcpClient().GetStream();
+                bool escaped = false;
+                for (int request = 0; request < answers;)
+                {
+                    int b = stream.ReadByte();
+                    if (!escaped && b == 0x04)
+                    {
+                        var reply = replies[request++];
+                        ushort crc = HexManager.CalculateCrc(reply, (uint)reply.Length);
+                        var packet = HexManager.MakePacket(reply.Concat(new[] { (byte)crc, (byte)(crc >> 8) }).ToArray());
+                        stream.Write(packet, 0, packet.Length);
+                    }
+                    escaped = !escaped && b == 0x10;
+                }
+            });
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         private static T Field<T>(object o, string name)
