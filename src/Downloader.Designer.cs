@@ -98,6 +98,7 @@ namespace ZenriMex
             // 
             // RxWorker
             // 
+            this.RxWorker.WorkerSupportsCancellation = true;
             this.RxWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(this.RxWorker_DoWork);
             // 
             // Downloader
@@ -108,6 +109,7 @@ namespace ZenriMex
             this.Controls.Add(this.panel3);
             this.Name = "Downloader";
             this.Load += new System.EventHandler(this.Downloader_Load);
+            this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.Downloader_FormClosed);
             this.panel2.ResumeLayout(false);
             this.panel2.PerformLayout();
             this.panel3.ResumeLayout(false);

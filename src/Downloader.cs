@@ -19,6 +19,7 @@ namespace ZenriMex
         private bool _response;
         private int _writeLineNum;
         private System.Net.Sockets.NetworkStream _bluetoothStream;
+        private InTheHand.Net.Sockets.BluetoothClient _bluetoothClient;
         private DateTime _writeStartTime;
         private bool _verifyFlashSuccess;
 
@@ -234,6 +235,7 @@ namespace ZenriMex
                 return;
 			}
             
+			_bluetoothClient = bt;
 			_bluetoothStream = bt.GetStream();
 			// The 5 ms read timeout is set before the receive worker starts polling the stream.
 			_bluetoothStream.ReadTimeout = 5;
@@ -436,13 +438,13 @@ namespace ZenriMex
         }
 
         /// <summary>
-        /// Reads one byte at a time and never exits. Each byte is passed to ReceiveHandler on this
-        /// thread.
+        /// Reads one byte at a time until the window closes. Each byte is passed to ReceiveHandler
+        /// on this thread.
         /// </summary>
         private void RxWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             var data = new byte[1];
-            while (true)
+            while (!RxWorker.CancellationPending)
             {
                 if (_bluetoothStream.DataAvailable)
                 {
@@ -459,6 +461,9 @@ namespace ZenriMex
 
         private void Downloader_FormClosed(object sender, FormClosedEventArgs e)
         {
+            RxWorker.CancelAsync();
+            if (_bluetoothStream != null) _bluetoothStream.Close();
+            if (_bluetoothClient != null) _bluetoothClient.Close();
         }
     }
 }

@@ -220,5 +220,10 @@ namespace InTheHand.Net.Sockets
         {
             return _connection.GetStream();
         }
+
+        public void Close()
+        {
+            if (_connection != null) _connection.Close();
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -35,7 +36,9 @@ namespace ZenriMex.Tests
 
                     Assert.Equal(Color.PaleGreen, Field<ListBox>(dl, "listBox1").BackColor);
                     Assert.Equal(1000, Field<ProgressBar>(dl, "progressBar1").Value);
+                    var disconnected = Task.Run(() => { while (device.StandardOutput.ReadLine() != "disconnected") { } });
                     dl.Close();
+                    Ui.PumpUntil(() => disconnected.IsCompleted && !Field<BackgroundWorker>(dl, "RxWorker").IsBusy, 10);
                 }
                 finally
                 {
