@@ -49,11 +49,14 @@ namespace ZenriMex
         private void DiscoverDevicesCompleteTask()
         {
             DeviceList.Clear();
-            foreach (var d in _searchList)
+            lock (_searchList)
             {
-                DeviceList.Add(d);
+                foreach (var d in _searchList)
+                {
+                    DeviceList.Add(d);
+                }
+                _searchList.Clear();
             }
-            _searchList.Clear();
             Program.mForm.GridUpdate();
             _wait = false;
         }
@@ -131,7 +134,7 @@ namespace ZenriMex
             for (var i = 0; i < e.Devices.Length; i++)
             {
                 var d = e.Devices[i].Remembered; 
-                _searchList.Add(e.Devices[i]);
+                lock (_searchList) _searchList.Add(e.Devices[i]);
 
                 if (e.Devices[i].DeviceAddress.ToString().Contains("001583"))
                 {
@@ -189,9 +192,9 @@ namespace ZenriMex
         public bool Pairing(BluetoothDeviceInfo device)
         {
             var paired = false;
-            // Asks only for remembered devices, so a match means the device is already paired and
+            // Asks only for authenticated devices, so a match means the device is already paired and
             // no PIN request is needed.
-            var devices = _localClient.DiscoverDevices(255, false, true, false, false);
+            var devices = _localClient.DiscoverDevices(255, true, false, false, false);
             foreach (var d in devices)
             {
                 if (!device.Equals(d)) continue;
@@ -260,10 +263,13 @@ namespace ZenriMex
                 if (d["PNPDeviceID"].ToString().Contains(mac))
                 {
                     retStr = d["DeviceID"].ToString();
+                    d.Dispose();
                     break;
                 }
                 d.Dispose();
             }
+            collection.Dispose();
+            cls.Dispose();
             return retStr;
         }
 

@@ -363,48 +363,49 @@ namespace ZenriMex
         {
             _hexRecord = new List<byte[]>();
 
-            var sr = new StreamReader(textBoxPath.Text);
-            sr.BaseStream.Seek(0x0, SeekOrigin.Begin);
-            var data = new byte[1024];
-            uint lenByte = 0;
-            bool fEof = false;
-
-            while (true)
+            using (var sr = new StreamReader(textBoxPath.Text))
             {
-                for (int i = 0; i < 11; i++)    //한번에 11라인씩 읽음.
+                sr.BaseStream.Seek(0x0, SeekOrigin.Begin);
+                var data = new byte[1024];
+                uint lenByte = 0;
+                bool fEof = false;
+
+                while (true)
                 {
-                    string strLine = sr.ReadLine();
-                    if (strLine == null)
+                    for (int i = 0; i < 11; i++)    //한번에 11라인씩 읽음.
                     {
-                        fEof = true;
-                        break;
+                        string strLine = sr.ReadLine();
+                        if (strLine == null)
+                        {
+                            fEof = true;
+                            break;
+                        }
+
+                        lenByte += _hm.ConvertAsciiToHex(strLine.ToCharArray(1, strLine.Length - 1), data, lenByte);
                     }
 
-                    lenByte += _hm.ConvertAsciiToHex(strLine.ToCharArray(1, strLine.Length - 1), data, lenByte);
+                    var txBuffTmp = new ArrayList();
+
+                    //Packet command
+                    txBuffTmp.Add(Convert.ToByte(0x03)); //Command
+                    for (int i = 0; i < lenByte; i++)
+                    {
+                        txBuffTmp.Add(data[i]);
+                    }
+
+                    var makeCrcBuff = (byte[])txBuffTmp.ToArray(typeof(byte));
+                    ushort crc = HexManager.CalculateCrc(makeCrcBuff, Convert.ToUInt32(makeCrcBuff.Length));
+                    txBuffTmp.Add(Convert.ToByte(crc & 0xFF));
+                    txBuffTmp.Add(Convert.ToByte(crc >> 8));
+
+                    byte[] txBuff = HexManager.MakePacket((byte[])txBuffTmp.ToArray(typeof(byte)));
+                    _hexRecord.Add(txBuff);
+
+                    data = new byte[1024];
+                    lenByte = 0;
+                    if (fEof) break;
                 }
-
-                var txBuffTmp = new ArrayList();
-
-                //Packet command
-                txBuffTmp.Add(Convert.ToByte(0x03)); //Command
-                for (int i = 0; i < lenByte; i++)
-                {
-                    txBuffTmp.Add(data[i]);
-                }
-
-                var makeCrcBuff = (byte[])txBuffTmp.ToArray(typeof(byte));
-                ushort crc = HexManager.CalculateCrc(makeCrcBuff, Convert.ToUInt32(makeCrcBuff.Length));
-                txBuffTmp.Add(Convert.ToByte(crc & 0xFF));
-                txBuffTmp.Add(Convert.ToByte(crc >> 8));
-
-                byte[] txBuff = HexManager.MakePacket((byte[])txBuffTmp.ToArray(typeof(byte)));
-                _hexRecord.Add(txBuff);
-
-                data = new byte[1024];
-                lenByte = 0;
-                if (fEof) break;
             }
-            sr.Close();
         }
 
         /// <summary>
