@@ -207,8 +207,8 @@ namespace ZenriMex
 
         /// <summary>
         /// Runs the steps in order: connect, boot version, erase, write, verify and jump. Each step
-        /// waits for _response from the receive thread before the next starts. The progress bar's
-        /// maximum is 1000.
+        /// waits in WaitForResponse before the next starts, and the download stops when a step gets
+        /// no reply. The progress bar's maximum is 1000.
         /// </summary>
         private void DownloadWorker_DoWork(object sender, DoWorkEventArgs e)
         {
@@ -258,38 +258,14 @@ namespace ZenriMex
             byte[] tx = _hm.SendBootVersion();
             _response = false;
             _bluetoothStream.Write(tx, 0, tx.Length);
-            // Each step waits at most 3 s for its reply; without one the download stops in red.
-            int timeout = 0;
-            while (!_response && timeout < 300)
-            {
-                timeout++;
-                Thread.Sleep(10);
-            }
-            if (!_response)
-            {
-                this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String15); }));
-                this.Invoke(new MethodInvoker(() => { listBox1.BackColor = Color.OrangeRed; }));
-                return;
-            }
+            if (!WaitForResponse()) return;
             this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " +Resources.String10); }));
             this.Invoke(new MethodInvoker(() => { progressBar1.Value = 100; }));
 
             tx = _hm.SendEraseFlash();
             _response = false;
             _bluetoothStream.Write(tx, 0, tx.Length);
-            //3초 타임아웃
-            timeout = 0;
-            while (!_response && timeout < 300)
-            {
-                timeout++;
-                Thread.Sleep(10);
-            }
-            if (!_response)
-            {
-                this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String15); }));
-                this.Invoke(new MethodInvoker(() => { listBox1.BackColor = Color.OrangeRed; }));
-                return;
-            }
+            if (!WaitForResponse()) return;
 
             ReadHex();
             this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String11); }));
@@ -302,40 +278,14 @@ namespace ZenriMex
             // Sends only the first packet. Each later packet is sent when the device acknowledges
             // the one before it.
             WriteFlash(_bluetoothStream);
-            timeout = 0;
-            int writeLineNum = _writeLineNum;
-            while (!_response && timeout < 300)
-            {
-                // Each acknowledged packet sends the next one, which gets 3 s of its own.
-                if (writeLineNum != _writeLineNum) timeout = 0;
-                writeLineNum = _writeLineNum;
-                timeout++;
-                Thread.Sleep(10);
-            }
-            if (!_response)
-            {
-                this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String15); }));
-                this.Invoke(new MethodInvoker(() => { listBox1.BackColor = Color.OrangeRed; }));
-                return;
-            }
+            if (!WaitForResponse()) return;
             this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String13); }));
             this.Invoke(new MethodInvoker(() => { progressBar1.Value = 900; }));
             
             tx = _hm.SendGetCrc(textBoxPath.Text);
             _response = false;
             _bluetoothStream.Write(tx, 0, tx.Length);
-            timeout = 0;
-            while (!_response && timeout < 300)
-            {
-                timeout++;
-                Thread.Sleep(10);
-            }
-            if (!_response)
-            {
-                this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String15); }));
-                this.Invoke(new MethodInvoker(() => { listBox1.BackColor = Color.OrangeRed; }));
-                return;
-            }
+            if (!WaitForResponse()) return;
 
             if (_verifyFlashSuccess)
             {
@@ -351,6 +301,30 @@ namespace ZenriMex
                 this.Invoke(new MethodInvoker(() => { listBox1.BackColor = Color.OrangeRed; }));
             }
 
+        }
+
+        /// <summary>
+        /// Waits at most 3 s for _response from the receive thread. While writing, each acknowledged
+        /// packet sends the next one, which gets 3 s of its own. Without a reply the list shows the
+        /// failure in red and false is returned.
+        /// </summary>
+        private bool WaitForResponse()
+        {
+            int timeout = 0;
+            int writeLineNum = _writeLineNum;
+            while (!_response && timeout < 300)
+            {
+                if (writeLineNum != _writeLineNum) timeout = 0;
+                writeLineNum = _writeLineNum;
+                timeout++;
+                Thread.Sleep(10);
+            }
+            if (!_response)
+            {
+                this.Invoke(new MethodInvoker(() => { listBox1.Items.Add(DateTime.Now.ToString("HH:mm:ss") + " " + Resources.String15); }));
+                this.Invoke(new MethodInvoker(() => { listBox1.BackColor = Color.OrangeRed; }));
+            }
+            return _response;
         }
 
         /// <summary>
