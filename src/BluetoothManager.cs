@@ -108,7 +108,6 @@ namespace ZenriMex
         public bool Init()
         {
             if (BluetoothRadio.PrimaryRadio == null) return false;
-            var mod = BluetoothRadio.PrimaryRadio.Mode;
             _mac = BluetoothRadio.PrimaryRadio.LocalAddress;
 
             _localEndpoint = new BluetoothEndPoint(_mac, BluetoothService.SerialPort);
@@ -133,7 +132,6 @@ namespace ZenriMex
         {
             for (var i = 0; i < e.Devices.Length; i++)
             {
-                var d = e.Devices[i].Remembered; 
                 lock (_searchList) _searchList.Add(e.Devices[i]);
 
                 if (e.Devices[i].DeviceAddress.ToString().Contains("001583"))

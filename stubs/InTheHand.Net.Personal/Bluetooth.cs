@@ -58,18 +58,12 @@ namespace InTheHand.Net
 
 namespace InTheHand.Net.Bluetooth
 {
-    public enum RadioMode
-    {
-        Connectable
-    }
-
     public class BluetoothRadio
     {
         /// <summary>Null when BLUETOOTH_DEVICES is unset: this machine has no radio.</summary>
         public static BluetoothRadio PrimaryRadio =>
             Environment.GetEnvironmentVariable(DevicesInRange.Variable) == null ? null : new BluetoothRadio();
 
-        public RadioMode Mode => RadioMode.Connectable;
         public BluetoothAddress LocalAddress => new BluetoothAddress(0);
     }
 
@@ -166,7 +160,7 @@ namespace InTheHand.Net.Sockets
         public string DeviceName { get; }
         internal int Port { get; }
 
-        public bool Remembered
+        internal bool Remembered
         {
             get { lock (DevicesInRange.Paired) return DevicesInRange.Paired.Contains(DeviceAddress); }
         }
