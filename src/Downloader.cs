@@ -15,7 +15,7 @@ namespace ZenriMex
         private readonly InTheHand.Net.Sockets.BluetoothDeviceInfo _device;
         private List<byte[]> _hexRecord;
         private HexManager _hm;
-        private readonly List<byte> _revData = new List<byte>();
+        private readonly List<byte> _recvData = new List<byte>();
         private bool _response;
         private int _writeLineNum;
         private System.Net.Sockets.NetworkStream _bluetoothStream;
@@ -52,7 +52,7 @@ namespace ZenriMex
         /// <summary>
         /// Bytes build up until an unescaped 0x04 terminator, meaning one not preceded by a 0x10
         /// escape; a 0x10 that is itself escaped escapes nothing. Exactly one frame is handed to
-        /// RecvPaket and removed from the buffer. Any bytes after it stay in the buffer for later
+        /// RecvPacket and removed from the buffer. Any bytes after it stay in the buffer for later
         /// calls.
         /// </summary>
         private void ReceiveHandler(byte[] res)
@@ -60,17 +60,17 @@ namespace ZenriMex
             if (res == null) return;
 
             
-            _revData.AddRange(res);
+            _recvData.AddRange(res);
             byte befData = 0;
-            for (int i = 0; i < _revData.Count; i++)
+            for (int i = 0; i < _recvData.Count; i++)
             {
-                byte data = _revData[i];
+                byte data = _recvData[i];
                 if (befData != 0x10 && data == 0x04)
                 {
                     var dataArray = new byte[i+1];
-                    _revData.CopyTo(0, dataArray, 0, i+1);
-                    RecvPaket(dataArray, i+1);
-                    _revData.RemoveRange(0, i+1);
+                    _recvData.CopyTo(0, dataArray, 0, i+1);
+                    RecvPacket(dataArray, i+1);
+                    _recvData.RemoveRange(0, i+1);
                     return;
                 }
                 befData = (befData == 0x10 && data == 0x10) ? (byte)0 : data;
@@ -83,7 +83,7 @@ namespace ZenriMex
         /// CRC over the bytes before them. For example, if the last two bytes are 0x34 and 0x12,
         /// the CRC is 0x1234. Frames that fail the CRC are dropped silently.
         /// </summary>
-        private void RecvPaket(byte[] raw, int size)
+        private void RecvPacket(byte[] raw, int size)
         {
             ArrayList decodingArray = new ArrayList();
             bool bTransformed = false;
