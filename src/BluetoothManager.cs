@@ -202,8 +202,7 @@ namespace ZenriMex
 
             if (paired) return paired;
 
-            paired = BluetoothSecurity.PairRequest(device.DeviceAddress, "1234");
-            return paired;
+            return BluetoothSecurity.PairRequest(device.DeviceAddress, "1234");
         }
 
         /// <summary>
@@ -254,10 +253,8 @@ namespace ZenriMex
             var collection = cls.GetInstances();
 
             var mac = device.DeviceAddress.ToString();
-            foreach (var o in collection)
+            foreach (System.Management.ManagementObject d in collection)
             {
-                var d = (System.Management.ManagementObject)o;
-
                 if (d["PNPDeviceID"].ToString().Contains(mac))
                 {
                     retStr = d["DeviceID"].ToString();

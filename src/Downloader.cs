@@ -121,8 +121,7 @@ namespace ZenriMex
                     }
                     else if (decodingArray.Count >= 2)
                     {
-                        ushort crc = 0;
-                        crc = Convert.ToUInt16(((byte)decodingArray[decodingArray.Count - 1]) << 8);
+                        ushort crc = Convert.ToUInt16(((byte)decodingArray[decodingArray.Count - 1]) << 8);
                         crc |= ((byte)decodingArray[decodingArray.Count - 2]);
 
                         byte[] decodedData = (byte[])decodingArray.ToArray(typeof(byte));
@@ -372,8 +371,7 @@ namespace ZenriMex
                     txBuffTmp.Add(Convert.ToByte(crc & 0xFF));
                     txBuffTmp.Add(Convert.ToByte(crc >> 8));
 
-                    byte[] txBuff = HexManager.MakePacket((byte[])txBuffTmp.ToArray(typeof(byte)));
-                    _hexRecord.Add(txBuff);
+                    _hexRecord.Add(HexManager.MakePacket((byte[])txBuffTmp.ToArray(typeof(byte))));
 
                     data = new byte[1024];
                     lenByte = 0;
